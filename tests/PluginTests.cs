@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Xml.Serialization;
 using Host;
 using SNAGITLib;
 using Tweetinvi;
@@ -31,6 +32,12 @@ namespace TwitterOutput.Tests
 			Directory.Delete(_folder, true);
 		}
 
+		Preferences SavedPreferences()
+		{
+			using (var reader = new StreamReader(Path.Combine(_folder, "TwitterSettings.xml")))
+				return (Preferences)new XmlSerializer(typeof(Preferences)).Deserialize(reader);
+		}
+
 		[Fact]
 		public void HostLoadsThePluginAndShowsItsMenu()
 		{
@@ -54,6 +61,35 @@ namespace TwitterOutput.Tests
 			Assert.Contains("<menuitem label=\"Account\" id=\"1\" />", output.ToString());
 			// TerminateComponent took the rate-limit hook back off the queries.
 			Assert.Null(typeof(TweetinviEvents).GetField("QueryBeforeExecute", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+		}
+
+		[Fact]
+		public void SignInSavesTokensReusesThemAndSignOutClearsThem()
+		{
+			Assert.True(AuthenticationManager.AuthenticateUser());
+			var credentials = AuthenticationManager.UserCredentials;
+			Assert.Equal(1, _twitter.Authorizations);
+			Assert.Equal(credentials.AccessToken, SavedPreferences().AccessToken);
+			Assert.Equal(credentials.AccessTokenSecret, SavedPreferences().AccessTokenSecret);
+			Assert.NotNull(User.GetAuthenticatedUser(credentials));
+
+			// Saved tokens are reused without a new authorization.
+			Assert.True(AuthenticationManager.AuthenticateUser());
+			Assert.Equal(1, _twitter.Authorizations);
+
+			// After sign-out the browser is needed again.
+			AuthenticationManager.SignOut();
+			Assert.Null(SavedPreferences().AccessToken);
+			Assert.True(AuthenticationManager.AuthenticateUser());
+			Assert.Equal(2, _twitter.Authorizations);
+
+			// A refused authorization saves nothing.
+			AuthenticationManager.SignOut();
+			_twitter.RefuseAuthorization = true;
+			Assert.False(AuthenticationManager.AuthenticateUser());
+			Assert.Equal(3, _twitter.Authorizations);
+			Assert.Null(SavedPreferences().AccessToken);
+			Assert.Null(SavedPreferences().AccessTokenSecret);
 		}
 	}
 }

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using Host;
 using SNAGITLib;
 using Tweetinvi;
+using Tweetinvi.Core.Interfaces;
 using Xunit;
 
 // Preferences, credentials and the query hook are static, shared by every test.
@@ -90,6 +92,34 @@ namespace TwitterOutput.Tests
 			Assert.Equal(3, _twitter.Authorizations);
 			Assert.Null(SavedPreferences().AccessToken);
 			Assert.Null(SavedPreferences().AccessTokenSecret);
+		}
+
+		[Fact]
+		public void UploadInChunksPublishesTheTweetAndAShortUploadFails()
+		{
+			Assert.True(AuthenticationManager.AuthenticateUser());
+			var file = new byte[2 * 1048576 + 1000];
+			new Random(1).NextBytes(file);
+			var helper = new TweetinviHelper();
+
+			Assert.True(helper.InitUpload("image/png", file.Length, out long mediaId));
+			for (int index = 0; index * 1048576 < file.Length; index++)
+				Assert.True(helper.AppendBytesToUpload("image/png", mediaId, file.Skip(index * 1048576).Take(1048576).ToArray(), index));
+			Assert.True(helper.FinalizeUpload(mediaId));
+			Assert.True(helper.PublishTweet("Hello from the tests", mediaId, out ITweet tweet));
+
+			var published = Assert.Single(_twitter.Published);
+			Assert.Equal("https://twitter.com/test_user/status/" + published.Id, tweet.Url);
+			Assert.Equal("Hello from the tests", published.Text);
+			Assert.Equal(file, published.Media);
+
+			// Fewer bytes appended than INIT declared: neither finalize nor publish succeeds.
+			Assert.True(helper.InitUpload("image/png", file.Length, out long shortId));
+			Assert.True(helper.AppendBytesToUpload("image/png", shortId, file.Take(1048576).ToArray(), 0));
+			Assert.False(helper.FinalizeUpload(shortId));
+			Assert.False(helper.PublishTweet("Never published", shortId, out ITweet refused));
+			Assert.Null(refused);
+			Assert.Single(_twitter.Published);
 		}
 	}
 }

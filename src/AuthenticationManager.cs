@@ -85,6 +85,7 @@ namespace TwitterOutput
 
 			// Snagit window handle.
 			browserDialog.ShowDialog( CTwitterOutput.SnagitWindow );
+			browserDialog.Dispose();
 
 			bool success = false;
 

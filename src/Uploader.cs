@@ -59,6 +59,7 @@ namespace TwitterOutput
                     this._uploadCanceled = true;
                     this.FinishAsync(true);
                     _progressBar.Hide();
+                    this.FinishOutputProgress(false);
                 };
                 _progressBar.Show();
             }
@@ -253,7 +254,7 @@ namespace TwitterOutput
             }
             
             // On success the message stays null, because DoWork never sets e.Result.
-            if (!string.IsNullOrEmpty(message))
+            if (!string.IsNullOrEmpty(message) && !_uploadCanceled)
             {
                 MessageBox.Show(message, Resources.ErrorTitle);
                 FinishOutputProgress(false);

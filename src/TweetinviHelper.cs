@@ -83,7 +83,7 @@ namespace TwitterOutput
 			// It seems that any content type not specifically enumerated in Tweetinvi results in octet-stream content type
 			// media type gif = OK
 			// media type png = Error
-		    var uploadInitParams = new ChunkUploadAppendParameters(bytes, mediaType, TimeSpan.FromSeconds(5))
+		    var uploadAppendParams = new ChunkUploadAppendParameters(bytes, mediaType, TimeSpan.FromSeconds(5))
 		                           {
 			                           CustomRequestParameters = new CustomRequestParameters(), 
 									   SegmentIndex = segmentIndex,
@@ -91,7 +91,7 @@ namespace TwitterOutput
 		                           };
 		    // The append URL carries the media ID and segment index as query parameters, while the
 		    // bytes go in the multipart body.
-		    var appendUrl = _uploadQueryGenerator.GetChunkedUploadAppendQuery(uploadInitParams);
+		    var appendUrl = _uploadQueryGenerator.GetChunkedUploadAppendQuery(uploadAppendParams);
 
 		    ITwitterQuery mediaAppendQuery = _queryFactory.Create(appendUrl, HttpMethod.POST, AuthenticationManager.UserCredentials);
 		    MultipartFormDataContent request = new MultipartFormDataContent();
